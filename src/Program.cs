@@ -1,0 +1,46 @@
+using System;
+
+namespace MetroPlayerRunner
+{
+    class Program
+    {
+        static int Main(string[] args)
+        {
+            if(args.Length < 1)
+            {
+                Console.WriteLine("Usage: MetroPlayerRunner [-dontLaunchApp] <manifestFile>");
+                return -1;
+            }
+
+            bool dontLaunchApp = false;
+            if(args[0] == "-dontLaunchApp")
+            {
+                dontLaunchApp = true;
+            }
+
+            // The manifest path is always the last argument, so a lone "-dontLaunchApp" is itself
+            // read as the manifest path.
+            if(!Utils.ParseManifestFile(args[args.Length - 1]))
+            {
+                Console.WriteLine("Manifest files is not valid:" + args[args.Length - 1]);
+                return -1;
+            }
+
+            string LocalAppData = Environment.GetEnvironmentVariable("LocalAppData");
+            // The printed path is built from the package family name returned by the manifest
+            // lookup.
+            Console.WriteLine(System.IO.Path.Combine(LocalAppData, "Packages\\" + Utils.AppUserModelID + "\\TempState\\UnityPlayer.log"));
+
+            if(dontLaunchApp)
+            {
+                return 0;
+            }
+
+            // A failed launch returns 0 from the helper, so this still prints Success and exits
+            // with 0.
+            int ret = (int) Utils.RunMetroApplicationFromManifest();
+            Console.WriteLine("Success");
+            return ret;
+        }
+    }
+}
