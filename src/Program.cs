@@ -36,9 +36,12 @@ namespace MetroPlayerRunner
                 return 0;
             }
 
-            // A failed launch returns 0 from the helper, so this still prints Success and exits
-            // with 0.
+            // A failed launch returns 0 from the helper, after it has printed why.
             int ret = (int) Utils.RunMetroApplicationFromManifest();
+            if(ret == 0)
+            {
+                return -1;
+            }
             Console.WriteLine("Success");
             return ret;
         }

@@ -98,7 +98,7 @@ namespace MetroPlayerRunner
 
         public static string ExecutePowerShell(string scriptText)
         {
-            var runspace = RunspaceFactory.CreateRunspace();
+            using var runspace = RunspaceFactory.CreateRunspace();
             runspace.Open();
             Pipeline pipeline = runspace.CreatePipeline();
             pipeline.Commands.AddScript(scriptText);

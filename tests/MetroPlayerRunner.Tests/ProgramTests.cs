@@ -106,6 +106,11 @@ namespace MetroPlayerRunner.Tests
             Assert.Contains(LocalAppData + "/Packages\\" + Family + "\\TempState\\UnityPlayer.log", output);
             Assert.Contains("Success", output);
             Assert.Equal(StartedPid(), ret);
+            string missing = WriteManifest(File.ReadAllText(Manifest).Replace("Id=\"App\"", "Id=\"Missing\""));
+            (ret, output) = Run(missing);
+            Assert.Equal(-1, ret);
+            Assert.Contains("0x80070490", output);
+            Assert.DoesNotContain("Success", output);
         }
 
         [Fact]
